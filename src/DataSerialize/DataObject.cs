@@ -201,6 +201,8 @@ namespace DataSerialize
             for (int i = 0; i < dataObject.data.Count; i++)
             {
                 AddKey(dataObject.data[i].key);
+                if (dataObject.data[i].oValue == null)
+                    continue;
                 if (dataObject.data[i].type == DataType.String)
                 {
                     AddKey((string)dataObject.data[i].oValue);
