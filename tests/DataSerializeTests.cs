@@ -91,7 +91,7 @@ public class DataSerializeTests
         public void Serialize(DataSerializer dataSerializer)
         {
             if (id == null) dataSerializer.Serialize("items", ref items, new Factory());
-            else dataSerializer.Serialize("items", items, new Factory(), id);
+            else dataSerializer.Serialize("items", ref items, new Factory(), id);
         }
     }
 
@@ -233,6 +233,20 @@ public class DataSerializeTests
     }
 
     [Fact]
+    public void TransformArrayOfOtherCountSetsTheGivenTransforms()
+    {
+        Sample first = Filled();
+        Transform given = new Transform();
+
+        Transform[] read = DataSerializerUtil.DeserializeTransformArray(DataSerializerUtil.Serialize(new Transform[] { first.t, null }), new Transform[] { given });
+
+        Assert.Equal(2, read.Length);
+        Assert.Same(given, read[0]);
+        Assert.Equal(first.t.localRotation, given.localRotation);
+        Assert.Null(read[1]);
+    }
+
+    [Fact]
     public void NestedObjectsWriteAndReadTheirOwnObject()
     {
         Parent parent = new Parent();
@@ -296,10 +310,10 @@ public class DataSerializeTests
         Assert.Equal(3, ((Leaf)read.items[2]).n);
 
         Mixed picked = new Mixed();
-        picked.items = new IDataSerializable[3];
         picked.id = "Leaf";
         DataSerializer.Deserialize(picked, bytes);
 
+        Assert.Equal(3, picked.items.Length);
         Assert.Equal(1, ((Leaf)picked.items[0]).n);
         Assert.Null(picked.items[1]);
         Assert.Null(picked.items[2]);
@@ -313,8 +327,11 @@ public class DataSerializeTests
         dataObject.SetInt("k", 2);
         dataObject.SetString("s", "v");
         DataObject child = new DataObject();
+        child.type = null;
         child.SetFloat("f", 1.5f);
-        dataObject.SetDataObjectArray("children", new DataObject[] { child });
+        dataObject.SetDataObjectArray("children", new DataObject[] { child, null });
+        dataObject.SetDataObjectArray("none", null);
+        dataObject.SetStringArray("strings", new string[] { "a", null });
 
         DataObject read = DataObject.FromBytes(DataObject.ToBytes(dataObject));
 
@@ -323,6 +340,8 @@ public class DataSerializeTests
         Assert.Equal("v", read.GetString("s", null));
         Assert.Equal("d", read.GetString("missing", "d"));
         Assert.Equal(1.5f, read.GetDataObjectArray("children", null)[0].GetFloat("f", 0));
+        Assert.Equal(2, read.GetDataObjectArray("children", null).Length);
+        Assert.Equal(new string[] { "a", "" }, read.GetStringArray("strings", null));
     }
 
     [Fact]

@@ -13,7 +13,7 @@ namespace DataSerialize
     public class DataObject
     {
         /// <summary>
-        /// Written as a string index only when it is neither null nor empty. The factory-based
+        /// Always written as a string index; null is written as the empty string. The factory-based
         /// array methods store a type name here.
         /// </summary>
         public string type = "default";
@@ -197,7 +197,7 @@ namespace DataSerialize
         {
             if (dataObject == null)
                 return;
-            AddKey(dataObject.type);
+            AddKey(dataObject.type ?? "");
             for (int i = 0; i < dataObject.data.Count; i++)
             {
                 AddKey(dataObject.data[i].key);
@@ -214,7 +214,7 @@ namespace DataSerialize
                     string[] stringArray = (string[])dataObject.data[i].oValue;
                     for (int i2 = 0; i2 < stringArray.Length; i2++)
                     {
-                        AddKey(stringArray[i2]);
+                        AddKey(stringArray[i2] ?? "");
                     }
                     continue;
                 }
@@ -230,7 +230,7 @@ namespace DataSerialize
                     DataObject[] array = (DataObject[])dataObject.data[i].oValue;
                     for (int j = 0; j < array.Length; j++)
                     {
-                        RecordKeys(array[j]);
+                        RecordKeys(array[j] ?? new DataObject());
                     }
                     continue;
                 }
@@ -258,8 +258,7 @@ namespace DataSerialize
         /// </summary>
         private void ToBytes(BinaryWriter bw)
         {
-            if (!string.IsNullOrEmpty(type)) 
-                bw.Write((Int16)writeStringTable[type]);
+            bw.Write((Int16)writeStringTable[type ?? ""]);
 
             for (int i = 0; i < this.data.Count; i++)
             {
@@ -310,7 +309,8 @@ namespace DataSerialize
                                 bw.Write((Int16)writeStringTable[data.key]);
                                 int[] intArray = (int[])data.oValue;
                                 // An array is an Int32 length followed by its elements. String
-                                // arrays store one Int16 index per element.
+                                // arrays store one Int16 index per element, a null element as the
+                                // empty string; a null object element is written as an empty object.
                                 bw.Write(intArray.Length);
                                 for (int i2 = 0; i2 < intArray.Length; i2++) bw.Write(intArray[i2]);
                             }
@@ -334,7 +334,7 @@ namespace DataSerialize
                                 bw.Write((Int16)writeStringTable[data.key]);
                                 string[] stringArray = (string[])data.oValue;
                                 bw.Write(stringArray.Length);
-                                for (int i2 = 0; i2 < stringArray.Length; i2++) bw.Write((Int16)writeStringTable[stringArray[i2]]);
+                                for (int i2 = 0; i2 < stringArray.Length; i2++) bw.Write((Int16)writeStringTable[stringArray[i2] ?? ""]);
                             }
                         }
                         break;
@@ -345,7 +345,7 @@ namespace DataSerialize
                                 bw.Write((Int16)writeStringTable[data.key]);
                                 DataObject[] objArray = (DataObject[])data.oValue;
                                 bw.Write(objArray.Length);
-                                for (int i2 = 0; i2 < objArray.Length; i2++) objArray[i2].ToBytes(bw);
+                                for (int i2 = 0; i2 < objArray.Length; i2++) (objArray[i2] ?? new DataObject()).ToBytes(bw);
                             }
                         }
                         break;

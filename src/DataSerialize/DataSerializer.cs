@@ -188,7 +188,7 @@ namespace DataSerialize
         /// Reads only and does nothing in write mode. It creates an instance for the first stored
         /// element whose type equals id, then stops.
         /// </summary>
-        public void Serialize<T>(string key, T[] data, IDataSerializableFactory factory, string id) where T : IDataSerializable
+        public void Serialize<T>(string key, ref T[] data, IDataSerializableFactory factory, string id) where T : IDataSerializable
         {
             if (!writeMode)
             {

@@ -121,13 +121,14 @@ namespace DataSerialize
             if (data != null && data.Length % DataAumount_Transform == 0)
             {
                 int count = data.Length / DataAumount_Transform;
-                if (transArray.Length != count) transArray = new Transform[count];
+                if (transArray.Length != count) System.Array.Resize(ref transArray, count);
                 int index = 0;
                 Transform t;
                 for (int i = 0; i < count; i++)
                 {
                     index = i * DataAumount_Transform;
                     t = transArray[i];
+                    if (t == null) continue;
 
                     transArray[i].localPosition = new Vector3(data[index + 0], data[index + 1], data[index + 2]);
                     transArray[i].localScale = new Vector3(data[index + 3], data[index + 4], data[index + 5]);
