@@ -8,7 +8,7 @@ namespace DataSerialize
         /// Floats per transform: 3 for position, 3 for scale and 4 for rotation. For example, 3
         /// transforms take 30 floats, and the second starts at index 10.
         /// </summary>
-        private const int DataAumount_Transform = 10;
+        private const int DataAmount_Transform = 10;
 
         public static float[] Serialize(Vector3 value)
         {
@@ -51,7 +51,7 @@ namespace DataSerialize
         /// </summary>
         public static float[] Serialize(Transform trans)
         {
-            float[] data = new float[10];
+            float[] data = new float[DataAmount_Transform];
             if (trans != null)
             {
                 data[0] = trans.localPosition.x;
@@ -76,7 +76,7 @@ namespace DataSerialize
         public static Transform DeserializeTransform(float[] data, Transform defaultValue)
         {
             Transform t = defaultValue;
-            if (data != null && data.Length == 10)
+            if (data != null && data.Length == DataAmount_Transform)
             {
                 t.localPosition = new Vector3(data[0], data[1], data[2]);
                 t.localScale = new Vector3(data[3], data[4], data[5]);
@@ -87,14 +87,14 @@ namespace DataSerialize
 
         public static float[] Serialize(Transform[] transArray)
         {
-            int length = transArray.Length * DataAumount_Transform;
+            int length = transArray.Length * DataAmount_Transform;
             float[] data = new float[length];
             Transform trans;
             int index = 0;
             for (int i = 0; i < transArray.Length; i++)
             {
                 trans = transArray[i];
-                index = i * DataAumount_Transform;
+                index = i * DataAmount_Transform;
                 if (trans != null)
                 {
                     data[index + 0] = trans.localPosition.x;
@@ -118,15 +118,15 @@ namespace DataSerialize
         {
             Transform[] transArray = defaultValue;
             // The length must be a multiple of 10; otherwise defaultValue is returned as it is.
-            if (data != null && data.Length % DataAumount_Transform == 0)
+            if (data != null && data.Length % DataAmount_Transform == 0)
             {
-                int count = data.Length / DataAumount_Transform;
+                int count = data.Length / DataAmount_Transform;
                 if (transArray.Length != count) System.Array.Resize(ref transArray, count);
                 int index = 0;
                 Transform t;
                 for (int i = 0; i < count; i++)
                 {
-                    index = i * DataAumount_Transform;
+                    index = i * DataAmount_Transform;
                     t = transArray[i];
                     if (t == null) continue;
 
