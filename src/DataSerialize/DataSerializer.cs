@@ -33,8 +33,7 @@ namespace DataSerialize
             dataSerializer.writeMode = true;
             dataSerializer.dataObject = new DataObject();
             dataSerializable.Serialize(dataSerializer);
-            byte[] bytes = DataObject.ToBytes(dataSerializer.dataObject);
-            return bytes;
+            return DataObject.ToBytes(dataSerializer.dataObject);
         }
 
         public static void Deserialize(IDataSerializable dataSerializable, string encoded)
@@ -203,8 +202,7 @@ namespace DataSerialize
                         dataObject = dataObjectArray[i];
                         if (dataObject.type == id)
                         {
-                            IDataSerializable dataSer = factory.GetInstance(dataObject.type);
-                            data[i] = (T)dataSer;
+                            data[i] = (T)factory.GetInstance(dataObject.type);
                             data[i].Serialize(this);
                             break;
                         }
@@ -249,8 +247,7 @@ namespace DataSerialize
                     for (int i = 0; i < dataObjectArray.Length; i++)
                     {
                         dataObject = dataObjectArray[i];
-                        IDataSerializable dataSer = factory.GetInstance(dataObject.type);
-                        data[i] = (T)dataSer;
+                        data[i] = (T)factory.GetInstance(dataObject.type);
                         data[i].Serialize(this);
                     }
                     dataObject = oldObj;
