@@ -531,6 +531,6 @@ namespace DataSerialize
         private enum DataType
         {
             Int, Float, String, Object, IntArray, FloatArray, StringArray, ObjectArray, 
-            Null = 0x03e6, EndOfObject = 0x03e7}
+            Null = 998, EndOfObject = 999}
     }
 }
